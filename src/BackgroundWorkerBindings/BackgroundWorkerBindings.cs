@@ -100,6 +100,14 @@ namespace BackgroundWorkerBindings
             [DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
             public ParseBackgroundWorker @this;
 
+            internal LineParser(ParseBackgroundWorker @this, DoWorkEventArgs args, string[] data, string[] arrayRecord)
+            {
+                this.@this = @this;
+                this.args = args;
+                this.data = data;
+                this.arrayRecord = arrayRecord;
+            }
+
             public override Unit Invoke(int i)
             {
                 Unit unit;
@@ -164,7 +172,7 @@ namespace BackgroundWorkerBindings
                     // previous record's value.
                     if ((this.@this.flagStart ? this.@this.flagStop : false))
                     {
-                        string line = this.@this.repl(this.@this.client.af) + " ;" + this.@this.repl(this.@this.client.ag) + " ;" + this.@this.repl(this.@this.client.ah);
+                        string line = this.@this.repl(this.@this.client.FIO_DR) + " ;" + this.@this.repl(this.@this.client.strComp) + " ;" + this.@this.repl(this.@this.client.numPolis);
 
                         // There are only data.Length / 10 slots (95 lines give 9), and jobCount is
                         // the next free one.
@@ -191,6 +199,14 @@ namespace BackgroundWorkerBindings
             public SqlConnection.ServiceTypes.SimpleDataContextTypes.RENNORIX db;
             [DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
             public ParseBackgroundWorker @this;
+
+            internal ClientInserter(ParseBackgroundWorker @this, DoWorkEventArgs args, string[] arrayRecord, SqlConnection.ServiceTypes.SimpleDataContextTypes.RENNORIX db)
+            {
+                this.@this = @this;
+                this.args = args;
+                this.arrayRecord = arrayRecord;
+                this.db = db;
+            }
 
             /// <summary>
             /// Each call inserts one row, submits it, and then recurses. The recursion is as deep
@@ -510,6 +526,11 @@ namespace BackgroundWorkerBindings
         {
             [DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
             public ParseBackgroundWorker @this;
+
+            internal LinePredicate(ParseBackgroundWorker @this)
+            {
+                this.@this = @this;
+            }
 
             public override bool Invoke(string str)
             {
