@@ -114,9 +114,8 @@ namespace BackgroundWorkerBindings
 
                 while (true)
                 {
-                    // The loop runs only while i is below Length - 1, so the last element of data
-                    // is never examined. Empty input ends here at once, because 0 < -1 is false.
-                    if (i < (this.data.Length - 1))
+                    // The loop runs over every element of data. Empty input ends here at once.
+                    if (i < this.data.Length)
                     {
                     }
                     else
@@ -137,9 +136,9 @@ namespace BackgroundWorkerBindings
                         break;
                     }
 
-                    // This scales progress to 0..100 over Length - 1 lines. For example, 11 lines
+                    // This scales progress to 0..100 over Length lines. For example, 10 lines
                     // give 10 at i = 0 and 100 at i = 9.
-                    int progressPercentage = (int)((i + 1) / (this.data.Length - 1.0) * 100.0);
+                    int progressPercentage = (int)((i + 1) / (double)this.data.Length * 100.0);
 
                     this.@this.worker.ReportProgress(progressPercentage);
 
@@ -219,9 +218,9 @@ namespace BackgroundWorkerBindings
                     return null;
                 }
 
-                // This scale is 200 rather than 100. For example, jobCount 11 gives 20 at i = 0
-                // and 220 at i = 10.
-                int progressPercentage = (int)((i + 1) / (this.@this.jobCount - 1.0) * 200.0);
+                // This scales progress to 0..100 over jobCount rows. For example, jobCount 10
+                // gives 10 at i = 0 and 100 at i = 9.
+                int progressPercentage = (int)((i + 1) / (double)this.@this.jobCount * 100.0);
 
                 this.@this.worker.ReportProgress(progressPercentage);
 
@@ -275,6 +274,12 @@ namespace BackgroundWorkerBindings
             public string outFileName;
             [DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
             public ParseBackgroundWorker @this;
+
+            internal ParseFileWork(ParseBackgroundWorker @this, string outFileName)
+            {
+                this.@this = @this;
+                this.outFileName = outFileName;
+            }
 
             public override Unit Invoke(DoWorkEventArgs args)
             {
@@ -412,6 +417,11 @@ namespace BackgroundWorkerBindings
             [DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
             public ParseBackgroundWorker @this;
 
+            internal WorkerCompletedHandler(ParseBackgroundWorker @this)
+            {
+                this.@this = @this;
+            }
+
             public override Unit Invoke(RunWorkerCompletedEventArgs args)
             {
                 // Cancelled is tested before Error, and Result is read only on the last branch.
@@ -510,6 +520,11 @@ namespace BackgroundWorkerBindings
         {
             [DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
             public ParseBackgroundWorker @this;
+
+            internal ProgressForwarder(ParseBackgroundWorker @this)
+            {
+                this.@this = @this;
+            }
 
             public override Unit Invoke(ProgressChangedEventArgs args)
             {

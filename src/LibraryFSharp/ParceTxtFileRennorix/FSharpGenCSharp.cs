@@ -10,6 +10,7 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Microsoft.FSharp.Core;
+using Microsoft.FSharp.Core.CompilerServices;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Control;
 
@@ -782,6 +783,25 @@ namespace LibraryFSharp.ParceTxtFileRennorix
 
         internal int jobCount;
 
+        public ParseBackgroundWorker(string inpFileName, string outFileName, string predicat)
+        {
+            this.inpFileName = inpFileName;
+            this.worker = new BackgroundWorker();
+            this.worker.WorkerReportsProgress = true;
+            this.worker.WorkerSupportsCancellation = true;
+            this.completed = new FSharpEvent<Delegate, EventArgs>();
+            this.error = new FSharpEvent<Delegate, EventArgs>();
+            this.cancelled = new FSharpEvent<Delegate, EventArgs>();
+            this.progress = new FSharpEvent<Delegate, EventArgs>();
+            this.started = new FSharpEvent<object>();
+            this.predicat = predicat;
+            // The record starts empty, so a record with no company line still builds its line.
+            this.client = new Record("", "", "");
+            CommonExtensions.AddToObservable<DoWorkEventArgs>(RuntimeHelpers.CreateEvent<DoWorkEventHandler, DoWorkEventArgs>(new BackgroundWorkerBindings.ParseWorkerBindings.AddDoWorkHandler(this.worker), new BackgroundWorkerBindings.ParseWorkerBindings.RemoveDoWorkHandler(this.worker), new BackgroundWorkerBindings.ParseWorkerBindings.DoWorkHandlerFactory()), new BackgroundWorkerBindings.ParseWorkerBindings.ParseFileWork(this, outFileName));
+            CommonExtensions.AddToObservable<RunWorkerCompletedEventArgs>(RuntimeHelpers.CreateEvent<RunWorkerCompletedEventHandler, RunWorkerCompletedEventArgs>(new BackgroundWorkerBindings.ParseWorkerBindings.AddRunWorkerCompletedHandler(this.worker), new BackgroundWorkerBindings.ParseWorkerBindings.RemoveRunWorkerCompletedHandler(this.worker), new BackgroundWorkerBindings.ParseWorkerBindings.RunWorkerCompletedHandlerFactory()), new BackgroundWorkerBindings.ParseWorkerBindings.WorkerCompletedHandler(this));
+            CommonExtensions.AddToObservable<ProgressChangedEventArgs>(RuntimeHelpers.CreateEvent<ProgressChangedEventHandler, ProgressChangedEventArgs>(new BackgroundWorkerBindings.ParseWorkerBindings.AddProgressChangedHandler(this.worker), new BackgroundWorkerBindings.ParseWorkerBindings.RemoveProgressChangedHandler(this.worker), new BackgroundWorkerBindings.ParseWorkerBindings.ProgressChangedHandlerFactory()), new BackgroundWorkerBindings.ParseWorkerBindings.ProgressForwarder(this));
+        }
+
         /// <summary>
         /// The .NET-style events forward straight to the F# event's Publish. Adding and removing
         /// use the same delegate instance.
@@ -848,6 +868,7 @@ namespace LibraryFSharp.ParceTxtFileRennorix
         /// </summary>
         public void RunWorkerAsync()
         {
+            this.started.Trigger(this.inpFileName);
             this.worker.RunWorkerAsync();
         }
         /// <summary>
