@@ -5,3 +5,4 @@ if ! command -v mono >/dev/null 2>&1; then
   apt-get update
   DEBIAN_FRONTEND=noninteractive apt-get install -y mono-complete
 fi
+bash "$(dirname "$0")/stubs/localdb.sh"

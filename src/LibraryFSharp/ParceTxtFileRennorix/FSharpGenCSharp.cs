@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections;
 using System.ComponentModel;
+using System.Configuration;
 using System.Data.Common;
 using System.Data.Linq;
 using System.Data.Linq.Mapping;
@@ -43,6 +44,15 @@ namespace LibraryFSharp.ParceTxtFileRennorix
                 // Trailing separators are trimmed so the value joins a following path segment
                 // without a doubled separator.
                 text = text2.TrimEnd(trimChars);
+            }
+            // A connection string named RENNORIX in the caller's config, with its provider, wins
+            // over the LocalDB string below.
+            ConnectionStringSettings setting = ConfigurationManager.ConnectionStrings["RENNORIX"];
+            if (setting != null)
+            {
+                DbConnection connection = DbProviderFactories.GetFactory(setting.ProviderName).CreateConnection();
+                connection.ConnectionString = setting.ConnectionString.Replace("|DataDirectory|", text);
+                return new SqlConnection.ServiceTypes.SimpleDataContextTypes.RENNORIX(new SqlConnection.ServiceTypes.RENNORIX(connection));
             }
             string connectionInfo = "Data Source=(LocalDB)\\v11.0;Initial Catalog=RENNORIX;Integrated Security=True;\r\n            Encrypt=False;TrustServerCertificate=False".Replace("|DataDirectory|", text);
             return new SqlConnection.ServiceTypes.SimpleDataContextTypes.RENNORIX(new SqlConnection.ServiceTypes.RENNORIX(connectionInfo));
