@@ -135,12 +135,29 @@ namespace LibraryFSharp.Tests
         }
 
         [Fact]
+        public void ShortInputKeepsEveryRecord()
+        {
+            // Fewer than ten kept lines, and more than one record per ten lines.
+            string output = Path.Combine(this.dir, "out.txt");
+            string input = this.Input(new[] { "an1: A", "ctxtComp: B", "txtPolisNumber: 1", "an1: C", "txtPolisNumber: 2" });
+            Run run = Start(new ParseBackgroundWorker(input, output, Pattern), false);
+
+            Assert.Equal("completed", run.Outcome);
+            Assert.Equal(new[] { "A ;B ;1", "C ;B ;2" }, File.ReadAllLines(output));
+            Assert.Equal(2, Rows().Count);
+        }
+
+        [Fact]
         public void CancelRaisesCancelledOnly()
         {
             string input = this.Input(Enumerable.Range(0, 5000).SelectMany(k => RecordLines("Name" + k, "Comp", k.ToString())));
-            Run run = Start(new ParseBackgroundWorker(input, Path.Combine(this.dir, "out.txt"), Pattern), true);
+            string output = Path.Combine(this.dir, "out.txt");
+            Run run = Start(new ParseBackgroundWorker(input, output, Pattern), true);
 
             Assert.Equal("cancelled", run.Outcome);
+            // A cancel during the parse writes no file and saves no row.
+            Assert.False(File.Exists(output));
+            Assert.Empty(Rows());
         }
 
         [Fact]

@@ -173,8 +173,13 @@ namespace BackgroundWorkerBindings
                     {
                         string line = this.@this.repl(this.@this.client.FIO_DR) + " ;" + this.@this.repl(this.@this.client.strComp) + " ;" + this.@this.repl(this.@this.client.numPolis);
 
-                        // There are only data.Length / 10 slots (95 lines give 9), and jobCount is
-                        // the next free one.
+                        // There are data.Length / 10 slots at first (95 lines give 9), and jobCount is
+                        // the next free one. A record past the last slot adds one slot.
+                        if (this.@this.jobCount >= this.arrayRecord.Length)
+                        {
+                            Array.Resize<string>(ref this.arrayRecord, this.@this.jobCount + 1);
+                        }
+
                         this.arrayRecord[this.@this.jobCount] = line;
                         this.@this.jobCount = this.@this.jobCount + 1;
                         // Both flags are reset, so the next record needs a new name line before a
@@ -299,14 +304,22 @@ namespace BackgroundWorkerBindings
                 }
 
                 string[] data = readFile;
-                // Integer division means fewer than ten input lines give an array with no slots.
+                // Integer division means fewer than ten input lines give an array with no slots;
+                // the parser adds a slot for each record past them.
                 int index = data.Length / 10;
                 string[] arrayRecord = ArrayModule.ZeroCreate<string>(index);
 
-                FSharpFunc<int, Unit> loop = new ParseWorkerBindings.LineParser(this.@this, args, data, arrayRecord);
+                ParseWorkerBindings.LineParser loop = new ParseWorkerBindings.LineParser(this.@this, args, data, arrayRecord);
 
                 loop.Invoke(0);
 
+                // A cancel during the parse ends the run here, before any file or row is written.
+                if (args.Cancel)
+                {
+                    return null;
+                }
+
+                arrayRecord = loop.arrayRecord;
                 string[] RecordArray = arrayRecord;
                 string path = this.outFileName;
 
@@ -329,14 +342,15 @@ namespace BackgroundWorkerBindings
 
                 // The data context is created after the output file has been written, so a write
                 // failure stops the run before any insert.
-                SqlConnection.ServiceTypes.SimpleDataContextTypes.RENNORIX db = LibraryFSharp.ParceTxtFileRennorix.SqlConnection.GetDataContext();
+                using (SqlConnection.ServiceTypes.SimpleDataContextTypes.RENNORIX db = LibraryFSharp.ParceTxtFileRennorix.SqlConnection.GetDataContext())
+                {
+                    FSharpFunc<int, Unit> loop2 = new ParseWorkerBindings.ClientInserter(this.@this, args, arrayRecord, db);
 
-                FSharpFunc<int, Unit> loop2 = new ParseWorkerBindings.ClientInserter(this.@this, args, arrayRecord, db);
+                    loop2.Invoke(0);
+                }
 
-                loop2.Invoke(0);
-
-                // This line is reached only if nothing above threw, and the completed event
-                // receives "O.K." as its sender.
+                // This line is reached only if nothing above threw or returned on a cancel, and the
+                // completed event receives "O.K." as its sender.
                 args.Result = "O.K.";
 
                 return null;
