@@ -115,10 +115,7 @@ namespace BackgroundWorkerBindings
                 while (true)
                 {
                     // The loop runs over every element of data. Empty input ends here at once.
-                    if (i < this.data.Length)
-                    {
-                    }
-                    else
+                    if (i >= this.data.Length)
                     {
                         unit = null;
 
@@ -148,18 +145,18 @@ namespace BackgroundWorkerBindings
                     // only as the first one that matches.
                     if (str.Contains("an1:"))
                     {
-                        this.@this.client.FIO_DR = this.data[i];
+                        this.@this.client.FIO_DR = str;
                         this.@this.flagStart = true;
                     }
                     else if (str.Contains("ctxtComp:"))
                     {
-                        this.@this.client.strComp = this.data[i];
+                        this.@this.client.strComp = str;
                     }
                     else if (str.Contains("txtPolisNumber:"))
                     {
-                        this.@this.client.numPolis = this.data[i];
+                        this.@this.client.numPolis = str;
 
-                        if (this.@this.flagStart == true)
+                        if (this.@this.flagStart)
                         {
                             this.@this.flagStop = true;
                         }
@@ -169,7 +166,7 @@ namespace BackgroundWorkerBindings
                     // line seen before any name line closes nothing. The client fields are
                     // overwritten but never cleared, so a record without a company line keeps the
                     // previous record's value.
-                    if ((this.@this.flagStart ? this.@this.flagStop : false))
+                    if (this.@this.flagStart && this.@this.flagStop)
                     {
                         string line = this.@this.repl(this.@this.client.FIO_DR) + " ;" + this.@this.repl(this.@this.client.strComp) + " ;" + this.@this.repl(this.@this.client.numPolis);
 
@@ -261,12 +258,10 @@ namespace BackgroundWorkerBindings
                 }
                 catch (Exception exception)
                 {
-                    Exception exception2 = (Exception)exception;
-
                     // This try also wraps the recursive call, so a failure at any depth is
                     // rethrown at every level with the same message. Only the message survives,
                     // not the original exception type.
-                    unit = Operators.FailWith<Unit>(exception2.Message);
+                    unit = Operators.FailWith<Unit>(exception.Message);
                 }
 
                 return unit;
@@ -288,30 +283,26 @@ namespace BackgroundWorkerBindings
 
             public override Unit Invoke(DoWorkEventArgs args)
             {
-                string[] readFile;
+                string[] data;
 
                 try
                 {
-                    readFile = this.@this.readFile(this.@this.inpFileName);
+                    data = this.@this.readFile(this.@this.inpFileName);
                 }
                 catch (Exception exception)
                 {
-                    Exception exception2 = (Exception)exception;
-
                     // FailWith throws with only the message. The exception leaves DoWork, and the
                     // worker hands it to RunWorkerCompleted as Error.
-                    readFile = Operators.FailWith<string[]>(exception2.Message);
+                    data = Operators.FailWith<string[]>(exception.Message);
                 }
 
-                string[] data = readFile;
                 // Integer division means fewer than ten input lines give an array with no slots;
                 // the parser adds a slot for each record past them.
-                int index = data.Length / 10;
-                string[] arrayRecord = ArrayModule.ZeroCreate<string>(index);
+                string[] arrayRecord = ArrayModule.ZeroCreate<string>(data.Length / 10);
 
-                ParseWorkerBindings.LineParser loop = new ParseWorkerBindings.LineParser(this.@this, args, data, arrayRecord);
+                ParseWorkerBindings.LineParser parser = new ParseWorkerBindings.LineParser(this.@this, args, data, arrayRecord);
 
-                loop.Invoke(0);
+                parser.Invoke(0);
 
                 // A cancel during the parse ends the run here, before any file or row is written.
                 if (args.Cancel)
@@ -319,34 +310,26 @@ namespace BackgroundWorkerBindings
                     return null;
                 }
 
-                arrayRecord = loop.arrayRecord;
-                string[] RecordArray = arrayRecord;
-                string path = this.outFileName;
-
-                Unit unit;
+                arrayRecord = parser.arrayRecord;
 
                 try
                 {
                     // Every slot is written, including slots at or past jobCount that are still
                     // null. Those come out as empty lines.
-                    File.WriteAllLines(path, RecordArray);
-
-                    unit = null;
+                    File.WriteAllLines(this.outFileName, arrayRecord);
                 }
-                catch (Exception exception3)
+                catch (Exception exception)
                 {
-                    Exception exception4 = (Exception)exception3;
-
-                    unit = Operators.FailWith<Unit>(exception4.Message);
+                    Operators.FailWith<Unit>(exception.Message);
                 }
 
                 // The data context is created after the output file has been written, so a write
                 // failure stops the run before any insert.
-                using (SqlConnection.ServiceTypes.SimpleDataContextTypes.RENNORIX db = LibraryFSharp.ParceTxtFileRennorix.SqlConnection.GetDataContext())
+                using (SqlConnection.ServiceTypes.SimpleDataContextTypes.RENNORIX db = SqlConnection.GetDataContext())
                 {
-                    FSharpFunc<int, Unit> loop2 = new ParseWorkerBindings.ClientInserter(this.@this, args, arrayRecord, db);
+                    FSharpFunc<int, Unit> inserter = new ParseWorkerBindings.ClientInserter(this.@this, args, arrayRecord, db);
 
-                    loop2.Invoke(0);
+                    inserter.Invoke(0);
                 }
 
                 // This line is reached only if nothing above threw or returned on a cancel, and the
@@ -448,7 +431,7 @@ namespace BackgroundWorkerBindings
                     return null;
                 }
 
-                if (!LanguagePrimitives.HashCompare.GenericEqualityIntrinsic<Exception>(args.Error, null))
+                if (args.Error != null)
                 {
                     this.@this.error.Trigger(args.Error, new EventArgs());
 
