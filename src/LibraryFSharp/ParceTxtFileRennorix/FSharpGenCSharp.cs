@@ -26,24 +26,18 @@ namespace LibraryFSharp.ParceTxtFileRennorix
 
         public static SqlConnection.ServiceTypes.SimpleDataContextTypes.RENNORIX GetDataContext()
         {
-            string text;
+            string dataDirectory;
             // A string stored under DataDirectory in the AppDomain wins. Otherwise the base
             // directory is used.
             if (AppDomain.CurrentDomain.GetData("DataDirectory") is string)
             {
-                text = (string)AppDomain.CurrentDomain.GetData("DataDirectory");
+                dataDirectory = (string)AppDomain.CurrentDomain.GetData("DataDirectory");
             }
             else
             {
-                string text2 = AppDomain.CurrentDomain.BaseDirectory;
-                char[] trimChars = new char[]
-                {
-                    '\\',
-                    '/'
-                };
                 // Trailing separators are trimmed so the value joins a following path segment
                 // without a doubled separator.
-                text = text2.TrimEnd(trimChars);
+                dataDirectory = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\', '/');
             }
             // A connection string named RENNORIX in the caller's config, with its provider, wins
             // over the LocalDB string below.
@@ -51,10 +45,10 @@ namespace LibraryFSharp.ParceTxtFileRennorix
             if (setting != null)
             {
                 DbConnection connection = DbProviderFactories.GetFactory(setting.ProviderName).CreateConnection();
-                connection.ConnectionString = setting.ConnectionString.Replace("|DataDirectory|", text);
+                connection.ConnectionString = setting.ConnectionString.Replace("|DataDirectory|", dataDirectory);
                 return new SqlConnection.ServiceTypes.SimpleDataContextTypes.RENNORIX(new SqlConnection.ServiceTypes.RENNORIX(connection));
             }
-            string connectionInfo = "Data Source=(LocalDB)\\v11.0;Initial Catalog=RENNORIX;Integrated Security=True;\r\n            Encrypt=False;TrustServerCertificate=False".Replace("|DataDirectory|", text);
+            string connectionInfo = "Data Source=(LocalDB)\\v11.0;Initial Catalog=RENNORIX;Integrated Security=True;\r\n            Encrypt=False;TrustServerCertificate=False".Replace("|DataDirectory|", dataDirectory);
             return new SqlConnection.ServiceTypes.SimpleDataContextTypes.RENNORIX(new SqlConnection.ServiceTypes.RENNORIX(connectionInfo));
         }
         /// <summary>
@@ -99,8 +93,7 @@ namespace LibraryFSharp.ParceTxtFileRennorix
                 {
                     get
                     {
-                        global::System.Data.Linq.Table<Clients> item = base.GetTable<Clients>();
-                        return item;
+                        return base.GetTable<Clients>();
                     }
                 }
 
@@ -108,8 +101,7 @@ namespace LibraryFSharp.ParceTxtFileRennorix
                 {
                     get
                     {
-                        global::System.Data.Linq.Table<Table> item = base.GetTable<Table>();
-                        return item;
+                        return base.GetTable<Table>();
                     }
                 }
             }
@@ -434,10 +426,9 @@ namespace LibraryFSharp.ParceTxtFileRennorix
         }
         public int GetHashCode(IEqualityComparer comp)
         {
-            if (!((Object)this == null))
+            if (this != null)
             {
-                int num = 0;
-                int num2 = -1640531527;
+                int hash = 0;
                 string text = this.Data0;
                 int textHash;
                 if (text != null)
@@ -448,11 +439,11 @@ namespace LibraryFSharp.ParceTxtFileRennorix
                 {
                     textHash = 0;
                 }
-                // Only Data0 feeds the hash, so with num at 0 the result is -1640531527 plus the
+                // Only Data0 feeds the hash, so with hash at 0 the result is -1640531527 plus the
                 // text hash. A null Data0 hashes to the constant alone. The comp argument is not
                 // consulted.
-                num = num2 + (textHash + ((num << 6) + (num >> 2)));
-                return num;
+                hash = -1640531527 + (textHash + ((hash << 6) + (hash >> 2)));
+                return hash;
             }
             return 0;
         }
@@ -463,18 +454,17 @@ namespace LibraryFSharp.ParceTxtFileRennorix
         }
         public bool Equals(object obj, IEqualityComparer comp)
         {
-            if (!((Object)this == null))
+            if (this != null)
             {
                 Exception exception = obj as Exception;
                 if (exception != null)
                 {
-                    Exception other = exception;
-                    if (LanguagePrimitives.IntrinsicFunctions.TypeTestGeneric<ReadFileException>(other))
+                    if (exception is ReadFileException)
                     {
                         // Equality looks only at Data0, so two instances with the same text are
                         // equal whatever their message or stack. Two null Data0 values also
                         // compare equal.
-                        return string.Equals(this.Data0, ((ReadFileException)other).Data0);
+                        return string.Equals(this.Data0, ((ReadFileException)exception).Data0);
                     }
                     return false;
                 }
@@ -484,11 +474,11 @@ namespace LibraryFSharp.ParceTxtFileRennorix
         }
         public bool Equals(Exception obj)
         {
-            if (!((Object)this == null))
+            if (this != null)
             {
                 if (obj != null)
                 {
-                    if (LanguagePrimitives.IntrinsicFunctions.TypeTestGeneric<ReadFileException>(obj))
+                    if (obj is ReadFileException)
                     {
                         return string.Equals(this.Data0, ((ReadFileException)obj).Data0);
                     }
@@ -500,11 +490,10 @@ namespace LibraryFSharp.ParceTxtFileRennorix
         }
         public override bool Equals(object obj)
         {
-            ReadFileException self = this;
             // Any Exception is accepted here, and the type test in Equals(Exception) then rejects
             // anything that is not a ReadFileException.
             Exception exception = obj as Exception;
-            return exception != null && self.Equals(exception);
+            return exception != null && this.Equals(exception);
         }
     }
 
@@ -570,30 +559,30 @@ namespace LibraryFSharp.ParceTxtFileRennorix
         }
         public int CompareTo(Record obj)
         {
-            if (!((Object)this == null))
+            if (this != null)
             {
                 if (obj != null)
                 {
                     // Fields compare ordinally in the order fioDr, company, policyNumber. The raw
                     // CompareOrdinal difference is returned, not just -1/0/1, so callers must test
                     // only the sign. A null string sorts before any non-null one.
-                    int num = string.CompareOrdinal(this.fioDr, obj.fioDr);
-                    if (num < 0)
+                    int byFio = string.CompareOrdinal(this.fioDr, obj.fioDr);
+                    if (byFio < 0)
                     {
-                        return num;
+                        return byFio;
                     }
-                    if (num > 0)
+                    if (byFio > 0)
                     {
-                        return num;
+                        return byFio;
                     }
-                    int num2 = string.CompareOrdinal(this.company, obj.company);
-                    if (num2 < 0)
+                    int byCompany = string.CompareOrdinal(this.company, obj.company);
+                    if (byCompany < 0)
                     {
-                        return num2;
+                        return byCompany;
                     }
-                    if (num2 > 0)
+                    if (byCompany > 0)
                     {
-                        return num2;
+                        return byCompany;
                     }
                     return string.CompareOrdinal(this.policyNumber, obj.policyNumber);
                 }
@@ -618,27 +607,27 @@ namespace LibraryFSharp.ParceTxtFileRennorix
         {
             // The comparer is ignored, and ordering matches CompareTo(Record).
             Record other = (Record)obj;
-            if (!((Object)this == null))
+            if (this != null)
             {
                 if (other != null)
                 {
-                    int num = string.CompareOrdinal(this.fioDr, other.fioDr);
-                    if (num < 0)
+                    int byFio = string.CompareOrdinal(this.fioDr, other.fioDr);
+                    if (byFio < 0)
                     {
-                        return num;
+                        return byFio;
                     }
-                    if (num > 0)
+                    if (byFio > 0)
                     {
-                        return num;
+                        return byFio;
                     }
-                    int num2 = string.CompareOrdinal(this.company, other.company);
-                    if (num2 < 0)
+                    int byCompany = string.CompareOrdinal(this.company, other.company);
+                    if (byCompany < 0)
                     {
-                        return num2;
+                        return byCompany;
                     }
-                    if (num2 > 0)
+                    if (byCompany > 0)
                     {
-                        return num2;
+                        return byCompany;
                     }
                     return string.CompareOrdinal(this.policyNumber, other.policyNumber);
                 }
@@ -653,10 +642,9 @@ namespace LibraryFSharp.ParceTxtFileRennorix
 
         public int GetHashCode(IEqualityComparer comp)
         {
-            if (!((Object)this == null))
+            if (this != null)
             {
-                int num = 0;
-                int num2 = -1640531527;
+                int hash = 0;
                 string policy = this.policyNumber;
                 int policyHash;
                 if (policy != null)
@@ -667,10 +655,9 @@ namespace LibraryFSharp.ParceTxtFileRennorix
                 {
                     policyHash = 0;
                 }
-                // With num starting at 0 the shifts add nothing, so the first step is just the
-                // constant plus policyHash. For a null policyNumber that makes num = -1640531527.
-                num = num2 + (policyHash + ((num << 6) + (num >> 2)));
-                int num3 = -1640531527;
+                // With hash starting at 0 the shifts add nothing, so the first step is just the
+                // constant plus policyHash. For a null policyNumber that makes hash = -1640531527.
+                hash = -1640531527 + (policyHash + ((hash << 6) + (hash >> 2)));
                 string comp2 = this.company;
                 int companyHash;
                 if (comp2 != null)
@@ -681,12 +668,11 @@ namespace LibraryFSharp.ParceTxtFileRennorix
                 {
                     companyHash = 0;
                 }
-                // Each step folds the previous num in through the shifts, so field order changes
+                // Each step folds the previous hash in through the shifts, so field order changes
                 // the result. The hash runs policyNumber, company, fioDr, the reverse of the
                 // CompareTo order. Any order is fine as long as equal records still get equal
                 // hashes.
-                num = num3 + (companyHash + ((num << 6) + (num >> 2)));
-                int num4 = -1640531527;
+                hash = -1640531527 + (companyHash + ((hash << 6) + (hash >> 2)));
                 string fio = this.fioDr;
                 int fioHash;
                 if (fio != null)
@@ -700,8 +686,8 @@ namespace LibraryFSharp.ParceTxtFileRennorix
                 // Overflow wraps silently in the default unchecked context. Since the hash reads
                 // mutable fields, a Record must not be changed while it sits in a hash set or
                 // serves as a dictionary key.
-                num = num4 + (fioHash + ((num << 6) + (num >> 2)));
-                return num;
+                hash = -1640531527 + (fioHash + ((hash << 6) + (hash >> 2)));
+                return hash;
             }
             return 0;
         }
@@ -713,7 +699,7 @@ namespace LibraryFSharp.ParceTxtFileRennorix
 
         public bool Equals(object obj, IEqualityComparer comp)
         {
-            if (!((Object)this == null))
+            if (this != null)
             {
                 Record other = obj as Record;
                 if (other != null)
@@ -736,7 +722,7 @@ namespace LibraryFSharp.ParceTxtFileRennorix
 
         public bool Equals(Record obj)
         {
-            if (!((Object)this == null))
+            if (this != null)
             {
                 if (obj != null)
                 {
