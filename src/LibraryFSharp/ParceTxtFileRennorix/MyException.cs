@@ -25,7 +25,7 @@ namespace LibraryFSharp.ParceTxtFileRennorix
         int hash = (data != null) ? data.GetHashCode() : 0;
         // num is still 0 here, so the shift terms add nothing and the result is -1640531527 +
         // hash; a null text gives -1640531527, which keeps equal texts on equal hashes.
-        num = ((int)-1640531527) + (hash + ((num << (6)) + (num >> (2))));
+        num = -1640531527 + (hash + ((num << 6) + (num >> 2)));
         return num;
       }
       return 0;
@@ -43,13 +43,10 @@ namespace LibraryFSharp.ParceTxtFileRennorix
         {
           // Any other kind of error never equals this one, even with the same message.
           if (!(that is MyException)) { return false; }
-          MyException that1 = (MyException)that;
           // Ordinal text comparison; two errors whose texts are both null count as equal.
-          return(System.String.Equals(this.Data0, that1.Data0));
+          return System.String.Equals(this.Data0, ((MyException)that).Data0);
         }
-        {
-          return false;
-        }
+        return false;
       }
       else
       {
@@ -63,12 +60,9 @@ namespace LibraryFSharp.ParceTxtFileRennorix
         if (!Object.ReferenceEquals(null, obj))
         {
           if (!(obj is MyException)) { return false; }
-          MyException that1 = (MyException)obj;
-          return(System.String.Equals(this.Data0, that1.Data0));
+          return System.String.Equals(this.Data0, ((MyException)obj).Data0);
         }
-        {
-          return false;
-        }
+        return false;
       }
       else
       {
@@ -77,9 +71,8 @@ namespace LibraryFSharp.ParceTxtFileRennorix
     }
     public override bool Equals(object obj)
     {
-      MyException tmp_this = this;
       // Objects that are not errors are never equal to this one.
-      return((obj is Exception) ? (tmp_this.Equals((Exception)obj)) : false);
+      return obj is Exception && this.Equals((Exception)obj);
     }
   }
 }
